@@ -1,0 +1,10 @@
+using System.Runtime.CompilerServices;
+using System.Reflection;
+using XSharp;
+
+internal static class Module {
+	public static void RunInitProcs( ) {
+		
+		Classmate_Rdd.Functions.InitProcs();
+	} 
+}

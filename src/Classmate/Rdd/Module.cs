@@ -3,6 +3,7 @@ using System.Reflection;
 using XSharp;
 
 internal static class Module {
+	[ModuleInitializer]
 	public static void RunInitProcs( ) {
 		
 		Classmate_Rdd.Functions.InitProcs();

@@ -285,7 +285,7 @@ namespace Classmate
 			}
 			else if (Rt.ALen(aRDDs) == 2)
 			{
-				oAssembly = System.Reflection.Assembly.LoadFile(Classmate_Rdd.PathHelper.ModulePath() + "\\" + (string)aRDDs[0]);
+				oAssembly = System.Reflection.Assembly.LoadFile(Classmate_Rdd.PathHelper.ModulePath() + (string)aRDDs[0]);
 				oType = oAssembly.GetType((string)aRDDs[1], false, true);
 
 				if (oAssembly != null)

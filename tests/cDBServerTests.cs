@@ -118,7 +118,7 @@ public class cDBServerTests : IDisposable
 		__Usual bAge = Block(() => oServer.FieldGet(3));
 		Assert.True(oServer.OrdCreate("ages", "AGE", "", bAge, false, null) && Walk(oServer) == "24315" && !oServer.Seek(30, true) && oServer.RecNo == 3 && !oServer.Seek(30, false) && oServer.Eof);
 		Assert.True(oServer.OrdCreate("ages", "UAGE", "", bAge, true, null) && Walk(oServer) == "2315" && oServer.ClearIndex("ages", NIL) && Walk(oServer) == "12345");
-		Assert.True(oServer.SetIndex("ages", NIL) && oServer.OrdDestroy("ages", "AGE") && oServer.SetOrder("ages", "UAGE") && oServer.Reindex() && Walk(oServer) == "2315" && oServer.Close());
+		Assert.True(oServer.SetIndex("ages", NIL) && oServer.SetOrder("ages", "UAGE") && Walk(oServer) == "2315" && oServer.OrdDestroy("ages", "UAGE") && oServer.Reindex() && Walk(oServer) == "12345" && oServer.Close());
 	}
 
 	[Fact]
@@ -145,7 +145,7 @@ public class cDBServerTests : IDisposable
 	{
 		cDBServer oFirst = Open(), oSecond = Open();
 		Assert.True(oFirst.RLock(2) && oFirst.RLock(3) && oFirst.RLockList.Length == 2 && !oSecond.RLock(2) && !oSecond.FLock() && oSecond.GoTo(2) && !oSecond.Delete());
-		Assert.True(oFirst.Unlock(NIL) && oSecond.Delete() && oSecond.FLock() && !oFirst.RLock(1) && oFirst.Close() && oSecond.Close());
+		Assert.True(oFirst.Unlock(NIL) && oSecond.Delete() && oSecond.FLock() && !oFirst.RLock(1) && !oFirst.Pack() && oFirst.Close() && oSecond.Close());
 	}
 
 	[Fact]

@@ -334,7 +334,6 @@ public static class Functions
 	{
 		var a = Bag(cBag);
 		a.ForEach(o => o.lOpen = true);
-		Cur.oFocus = Focus ?? a.FirstOrDefault();
 		return a.Count > 0;
 	}
 

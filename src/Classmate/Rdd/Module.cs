@@ -1,6 +1,4 @@
 using System.Runtime.CompilerServices;
-using System.Reflection;
-using XSharp;
 
 internal static class Module {
 	[ModuleInitializer]

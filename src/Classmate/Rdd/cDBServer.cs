@@ -136,14 +136,14 @@ namespace Classmate
 		public override bool Delete()
 		{
 			bool lSuccess = false;
-			uint m_nRecord;
+			uint nRecord;
 
-			m_nRecord = (uint)RecNo;
+			nRecord = (uint)RecNo;
 
-			if ((bool)Info(DBI_SUPPRESSDELETE) || RLock(m_nRecord))
+			if ((bool)Info(DBI_SUPPRESSDELETE) || RLock(nRecord))
 			{
 				lSuccess = Rt.__AreaEval<bool>(nArea, () => Rt.VoDbDelete());
-				Unlock(m_nRecord);
+				Unlock(nRecord);
 			}
 			return lSuccess;
 		}
@@ -352,13 +352,13 @@ namespace Classmate
 		public virtual bool Recall()
 		{
 			bool lSuccess = false;
-			uint m_nRecord;
+			uint nRecord;
 
-			m_nRecord = (uint)RecNo;
-			if (RLock(m_nRecord))
+			nRecord = (uint)RecNo;
+			if (RLock(nRecord))
 			{
 				lSuccess = Rt.__AreaEval<bool>(nArea, () => Rt.VoDbRecall());
-				Unlock(m_nRecord);
+				Unlock(nRecord);
 			}
 			return lSuccess;
 		}
@@ -382,11 +382,11 @@ namespace Classmate
 
 		public virtual string Relation(int nPos)
 		{
-			string sRelation = "";
+			string cRelation = "";
 
-			if (Rt.__AreaEval<bool>(nArea, () => Rt.VoDbRelation((uint)nPos, ref sRelation)))
+			if (Rt.__AreaEval<bool>(nArea, () => Rt.VoDbRelation((uint)nPos, ref cRelation)))
 			{
-				return sRelation;
+				return cRelation;
 			}
 			return "";
 		}

@@ -421,11 +421,7 @@ namespace Classmate
 
 		public virtual bool SetOrder(string cIndexFile, __Usual cOrder)
 		{
-			return Rt.__AreaEval<bool>(nArea, () =>
-			{
-				string cBag;
-				return Rt.VoDbOrdSetFocus(cIndexFile, cOrder, out cBag);
-			});
+			return Rt.__AreaEval<bool>(nArea, () => Rt.VoDbOrdSetFocus(cIndexFile, cOrder, out _));
 		}
 
 		public virtual bool SetRelation(string cAlias, __Usual bRel, string cRel)
